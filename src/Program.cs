@@ -58,6 +58,7 @@ internal class Program
     private static readonly object _lock = new();
     private static readonly Dictionary<string, MouseEncoderSettings> _settings = new();
     private static readonly Dictionary<string, CancellationTokenSource> _mouseLiveCts = new();
+    private static readonly SemaphoreSlim _sendLock = new(1, 1);
 
     // context -> deviceId (din willAppear)
     private static readonly Dictionary<string, string> _contextDeviceId = new(StringComparer.OrdinalIgnoreCase);
@@ -849,6 +850,14 @@ internal class Program
         var bytes = Encoding.UTF8.GetBytes(json);
         // Sends from the live loop and the handlers can overlap, and ClientWebSocket permits only
         // one send in flight at a time.
-        await _ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+        await _sendLock.WaitAsync();
+        try
+        {
+            await _ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
     }
 }
