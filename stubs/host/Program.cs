@@ -120,7 +120,7 @@ async Task Send(WebSocket ws, string text)
 
 static async Task<string?> Receive(WebSocket ws)
 {
-    var buffer = new byte[64 * 1024];
+    var buffer = new byte[4096];
     using var ms = new MemoryStream();
     try
     {
