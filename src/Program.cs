@@ -811,6 +811,15 @@ internal class Program
                 }
             }
             catch { }
+            finally
+            {
+                // A loop that ends on its own frees its entry, so a later start can run again.
+                lock (_lock)
+                {
+                    if (_mouseLiveCts.TryGetValue(context, out var current) && current == cts)
+                        _mouseLiveCts.Remove(context);
+                }
+            }
         }, cts.Token);
     }
 
