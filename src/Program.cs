@@ -394,8 +394,7 @@ internal class Program
 
             if (payload.TryGetProperty("settings", out var s) && IsNonEmptyObject(s))
             {
-                var st = ParseMouseEncoderSettings(s);
-                _settings[context] = st;
+                _settings[context] = ParseMouseEncoderSettings(s);
 
                 // IMPORTANT: NU verificăm authorization aici (settings live pot sosi înainte)
             }
