@@ -237,7 +237,7 @@ internal class Program
     {
         deviceId = "";
 
-        // dialog formats: device:"id" OR device:{id,...}
+        // device formats: device:"id" OR device:{id,...}
         if (root.TryGetProperty("device", out var dev))
         {
             if (dev.ValueKind == JsonValueKind.String)
